@@ -134,9 +134,8 @@ namespace AVAmpc
             hue = mycap.Hue;
             saturation = mycap.Saturation;
             sharpness = mycap.Sharpness;
-            // Appends to the static path, so a second call nests the device segment again.
-            regkey_path = regkey_path + @"\" + tvvdname+ @"\Amp";
-            AVamp = Registry.CurrentUser.OpenSubKey(regkey_path, true);
+            string amp_path = regkey_path + @"\" + tvvdname+ @"\Amp";
+            AVamp = Registry.CurrentUser.OpenSubKey(amp_path, true);
             if (AVamp != null)
             {
 				Object iVal;
@@ -194,7 +193,7 @@ namespace AVAmpc
                 return;
             }
             // No saved key yet: the device's current settings become the stored defaults.
-            AVamp = Registry.CurrentUser.CreateSubKey(regkey_path);
+            AVamp = Registry.CurrentUser.CreateSubKey(amp_path);
             AVamp.SetValue("Bri", brightness);
             AVamp.SetValue("Con", contrast);
             AVamp.SetValue("Hue", hue);
