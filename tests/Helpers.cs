@@ -43,3 +43,30 @@ public abstract class CardTest : IDisposable
         return Registry.CurrentUser.OpenSubKey(VC + @"\" + card + @"\Amp");
     }
 }
+
+/// <summary>A test with Media Center's stand-in host: its render window is closed afterwards, and so
+/// is every capture view that CapProxy opened.</summary>
+public abstract class HostTest : CardTest
+{
+    protected readonly Microsoft.MediaCenter.Hosting.AddInHost Host = new Microsoft.MediaCenter.Hosting.AddInHost();
+
+    protected static AVva.View.Sticker Sticker
+    {
+        get
+        {
+            return (AVva.View.Sticker)typeof(AVva.CapProxy).GetField("StickerView",
+                System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+        }
+    }
+
+    public override void Dispose()
+    {
+        foreach (System.Windows.Forms.Form form in new System.Collections.Generic.List<System.Windows.Forms.Form>(
+            System.Linq.Enumerable.OfType<System.Windows.Forms.Form>(System.Windows.Forms.Application.OpenForms)))
+            form.Dispose();
+        Sticker?.Dispose();
+        Host.RenderWindow.Dispose();
+        System.Windows.Forms.Application.DoEvents();
+        base.Dispose();
+    }
+}

@@ -445,6 +445,7 @@ namespace AVva.View
 
     			    if (this.form_ready) {
 
+                        this.Show();
                         this.Activate();
                         
                         if (myCap != null) {
@@ -523,6 +524,7 @@ namespace AVva.View
     			    if (form_ready) {
                         SetForegroundWindow(vmcRenderWHandle);
 
+                        Show();
                         Activate();
 
                         if (myCap != null) {
@@ -589,6 +591,7 @@ namespace AVva.View
     			    if (this.form_ready) {
                         SetForegroundWindow(vmcRenderWHandle);
 
+                        Show();
                         Activate();
 
                         if (myCap != null) {
