@@ -1,7 +1,7 @@
 // Stand-in for Windows Media Center's add-in API (a host program that can't be had here): the
 // environment, dialogs and player. A dialog prints its caption and text and answers with the first
-// button it offers. The player's state comes from MCE_PLAYSTATE (a PlayState name); unset, nothing
-// has been played and MediaExperience is null.
+// button it offers. The player's state comes from MCE_PLAYSTATE (a PlayState name); while it is
+// unset, nothing has been played and MediaExperience is null.
 using System;
 using Microsoft.MediaCenter.TV.Scheduling;
 using Microsoft.MediaCenter.UI;
@@ -17,16 +17,21 @@ namespace Microsoft.MediaCenter
 
     public class MediaCenterEnvironment : IPropertyObject
     {
-        internal MediaCenterEnvironment()
+        MediaExperience experience;
+
+        /// <summary>Null until the setting names a player state.</summary>
+        public MediaExperience MediaExperience
         {
-            PlayState state;
-            if (Enum.TryParse(Environment.GetEnvironmentVariable("MCE_PLAYSTATE"), out state))
-                MediaExperience = new MediaExperience(state);
-            TVSchedule = new TVSchedule();
+            get
+            {
+                PlayState state;
+                if (experience == null && Enum.TryParse(Environment.GetEnvironmentVariable("MCE_PLAYSTATE"), out state))
+                    experience = new MediaExperience(state);
+                return experience;
+            }
         }
 
-        public MediaExperience MediaExperience { get; }
-        public TVSchedule TVSchedule { get; }
+        public TVSchedule TVSchedule { get; } = new TVSchedule();
         public event PropertyChangedEventHandler PropertyChanged;
 
         public DialogResult Dialog(string text, string caption, DialogButtons buttons, int timeout, bool isModal)

@@ -1,6 +1,6 @@
 // Stand-in for Windows Media Center's add-in API (a host program that can't be had here): the
-// recording schedule. The recordings come from MCE_RECORDINGS, entries "start,minutes" split by
-// ';' with the start in ISO 8601 (UTC unless it says otherwise).
+// recording schedule. The recordings come from MCE_RECORDINGS, read at each query: entries
+// "start,minutes" split by ';' with the start in ISO 8601 (UTC unless it says otherwise).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -18,10 +18,9 @@ namespace Microsoft.MediaCenter.TV.Scheduling
 
     public class EventSchedule
     {
-        readonly List<ScheduleEvent> events = new List<ScheduleEvent>();
-
-        public EventSchedule()
+        static List<ScheduleEvent> Events()
         {
+            var events = new List<ScheduleEvent>();
             string setting = Environment.GetEnvironmentVariable("MCE_RECORDINGS") ?? "";
             foreach (string entry in setting.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
             {
@@ -31,6 +30,7 @@ namespace Microsoft.MediaCenter.TV.Scheduling
                 events.Add(new ScheduleEvent { Id = events.Count.ToString(), StartTime = start,
                     EndTime = start.AddMinutes(double.Parse(f[1], CultureInfo.InvariantCulture)) });
             }
+            return events;
         }
 
         /// <summary>IsOccurring: under way now and inside the window; WillOccur: starting inside the
@@ -40,14 +40,14 @@ namespace Microsoft.MediaCenter.TV.Scheduling
             DateTime now = DateTime.UtcNow;
             start = start.ToUniversalTime();
             end = end.ToUniversalTime();
-            return events.FindAll(e => state == ScheduleEventStates.IsOccurring
+            return Events().FindAll(e => state == ScheduleEventStates.IsOccurring
                 ? e.StartTime <= now && now < e.EndTime && e.StartTime <= end && e.EndTime >= start
                 : e.StartTime > now && e.StartTime >= start && e.StartTime <= end);
         }
 
         public ScheduleEvent GetScheduleEventWithId(string id)
         {
-            return events.Find(e => e.Id == id);
+            return Events().Find(e => e.Id == id);
         }
     }
 
