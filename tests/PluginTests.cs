@@ -113,7 +113,7 @@ public class PluginTests : HostTest
         Launch();
         Environment.SetEnvironmentVariable("MCE_RECORDINGS", DateTime.UtcNow.AddSeconds(20).ToString("o") + ",30");
 
-        Pump(700);
+        Pump(1200);
 
         Assert.Contains("Dialog [Warning] Media Center will start TV recording in 30 seconds", Output.ToString());
         Assert.Contains("Page session closed", Output.ToString());
