@@ -53,7 +53,7 @@ namespace Microsoft.MediaCenter.TV.Scheduling
 
     public class TVRecordStateChangedEventArgs : EventArgs
     {
-        public bool Started { get; set; }
+        public bool Started { get; }
     }
 
     public class TVSchedule
