@@ -80,13 +80,19 @@ public class PluginTests : HostTest
     [Fact]
     public void RecordingUnderWayStopsThePlugIn()
     {
+        Card().VideoSource = Card().VideoSources[2];
         Environment.SetEnvironmentVariable("MCE_RECORDINGS", DateTime.UtcNow.AddMinutes(-5).ToString("o") + ",60");
 
         Launch();
+        CapProxy.SourceIndex = 4;
 
         Assert.Contains("Dialog [Warning] Media Center is currently recording, Plug-in will stop.", Output.ToString());
         Assert.Contains("Page session closed", Output.ToString());
         Assert.DoesNotContain(Page, Output.ToString());
+        Assert.True(Host.ApplicationContext.Closed);
+
+        root.Uninitialize();
+        Assert.Equal(2, Card().VideoSources.CurrentSourceIdx);
     }
 
     [Fact]
@@ -117,6 +123,21 @@ public class PluginTests : HostTest
 
         Assert.Contains("Dialog [Warning] Media Center will start TV recording in 30 seconds", Output.ToString());
         Assert.Contains("Page session closed", Output.ToString());
+        Assert.True(Host.ApplicationContext.Closed);
+    }
+
+    [Fact]
+    public void ACardFaultStopsLaunchAndCloseLeavesTheInputAsItWas()
+    {
+        Card().VideoSource = Card().VideoSources[2];
+        Environment.SetEnvironmentVariable("AVVC_FAULT", "Snapshot");
+        Launch();
+        Assert.Contains("Dialog [Warning] DorteRo Snapshot filter not found, Plug-in will stop.", Output.ToString());
+        Assert.True(Host.ApplicationContext.Closed);
+
+        Card().VideoSource = Card().VideoSources[4];
+        root.Uninitialize();
+        Assert.Equal(4, Card().VideoSources.CurrentSourceIdx);
     }
 
     [Fact]

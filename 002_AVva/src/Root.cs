@@ -280,6 +280,7 @@ namespace AVva
                myMCEnv.Dialog("TV Tuner got video process amplifier problem. Restart machine may solve this problem.\n" +
                   "If this problem still occur, contact customer service.", "Warning", DialogButtons.Ok, 15, true);
                host.ApplicationContext.CloseApplication();
+               vmc_cur_video_src_idx = -1;
                return;
             }
             else if (e.Message.Contains("signal")) {
@@ -290,11 +291,13 @@ namespace AVva
             else if (e.Message.Contains("Snapshot")) {
                myMCEnv.Dialog("DorteRo Snapshot filter not found, Plug-in will stop.", "Warning", DialogButtons.Ok, 10, true);
                host.ApplicationContext.CloseApplication();
+               vmc_cur_video_src_idx = -1;
                return;
             }
             else {
                myMCEnv.Dialog("Unknown error, Plug-in will stop.", "Warning", DialogButtons.Ok, 10, true);
                host.ApplicationContext.CloseApplication();
+               vmc_cur_video_src_idx = -1;
                return;
             }
          }

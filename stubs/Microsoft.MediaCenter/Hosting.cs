@@ -66,6 +66,12 @@ namespace Microsoft.MediaCenter.Hosting
         public void CloseApplication()
         {
             Console.WriteLine("CloseApplication");
+            End();
+        }
+
+        /// <summary>Ends the add-in's run: the render window closes, and with it the message loop.</summary>
+        internal void End()
+        {
             Closed = true;
             window.Close();
         }
@@ -96,11 +102,13 @@ namespace Microsoft.MediaCenter.Hosting
             CurrentPage = null;
         }
 
+        /// <summary>Closing the add-in's page session ends the add-in, as CloseApplication does.</summary>
         public void Close()
         {
             closed = true;
             CurrentPage = null;
             Console.WriteLine("Page session closed");
+            AddInHost.Current?.ApplicationContext.End();
         }
     }
 }
