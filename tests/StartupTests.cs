@@ -92,6 +92,20 @@ public class StartupTests : CardTest
     }
 
     [Fact]
+    public void OneBdaCaptureBeforeAnotherDeviceIsTheOneConfigured()
+    {
+        const string bda = "DorteRo 716x BDA Analog Capture";
+        Environment.SetEnvironmentVariable("AVVC_DEVICES", bda + ";USB2.0 Webcam");
+        Card(0).ProcAmp.ResetAll = true;
+        Card(1).ProcAmp.ResetAll = true;
+        Save(bda, "Bri", 10);
+
+        Launch();
+
+        Assert.Equal(new[] { 10, 128 }, new[] { Card(0).ProcAmp.Brightness, Card(1).ProcAmp.Brightness });
+    }
+
+    [Fact]
     public void NoProcAmpShowsTheWarning()
     {
         Environment.SetEnvironmentVariable("AVVC_FAULT", "ProcAmp");

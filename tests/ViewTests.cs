@@ -25,6 +25,16 @@ public class ViewTests : HostTest
     }
 
     [Fact]
+    public void OneBdaCaptureBeforeAWebcamIsTheDeviceOpened()
+    {
+        System.Environment.SetEnvironmentVariable("AVVC_DEVICES", "DorteRo 716x BDA Analog Capture;USB2.0 Webcam");
+        CapProxy.Initialize();
+
+        Assert.Equal(0, CapProxy.AverIndex);
+        Assert.Equal("DorteRo 716x BDA Analog Capture", Sticker.myCap.VideoDevice.Name);
+    }
+
+    [Fact]
     public void ViewSizeGivesLargeSmallMiniAndPauseComesBackAsItWas()
     {
         CapProxy.Initialize();

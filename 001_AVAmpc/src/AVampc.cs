@@ -69,7 +69,7 @@ namespace AVAmpc
 
             got_aver_idx = 0;
             got_cid_idx = 0;
-            int aver_cnt = 0;
+            int aver_cnt = 0, aver_pos = 0;
             foreach (Filter iVideoInputDevice in filters.VideoInputDevices)
             {
                 if (iVideoInputDevice.Name.Contains("DorteRo 716x BDA Analog Capture"))
@@ -80,6 +80,7 @@ namespace AVAmpc
                     // A second 716x match ends the scan; the index then points at the second one.
                     if(aver_cnt>1)
                         break;
+                    aver_pos = got_aver_idx;
                     got_aver_idx++;
                     continue;
                 }
@@ -93,10 +94,10 @@ namespace AVAmpc
                 }
                 got_aver_idx++;
             }
-            // The loop above counts the first "716x BDA Analog Capture" match as a step past it,
-            // so with exactly one such match the index is stepped back onto that device.
-            if (aver_cnt == 1 && got_aver_idx > 0)
-                got_aver_idx--;
+            // A scan that ran to the end with exactly one "716x BDA Analog Capture" match took that
+            // device, so the index goes back to where it was found.
+            if (aver_cnt == 1 && got_aver_idx == filters.VideoInputDevices.Count)
+                got_aver_idx = aver_pos;
 
             if (!got_aver)
             {

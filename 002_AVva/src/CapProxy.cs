@@ -205,11 +205,11 @@ namespace AVva
             got_aver_idx = 0;
             got_cid_idx = 0;
 
-            int nOfCaptures = 0;
+            int nOfCaptures = 0, bdaPos = 0;
             // Picks the capture device index. The first device containing "DorteRo 716x BDA
             // Analog Capture" is skipped and the second one is taken. Any other "DorteRo" device
-            // is taken at once. For [X, BDA, BDA] the index ends at 2; for [X, BDA] the loop ends
-            // at 2 and the correction below brings it back to 1.
+            // is taken at once. For [X, BDA, BDA] the index ends at 2; for [X, BDA] or [BDA, X]
+            // the loop ends at 2 and the correction below brings it back to the one BDA.
             foreach (Filter f in filters.VideoInputDevices)
             {
                 if (f.Name.Contains("DorteRo 716x BDA Analog Capture"))
@@ -220,6 +220,7 @@ namespace AVva
                     // Second one of BDA Capture Preview is picked up
                     if (nOfCaptures < 2)
                     {
+                        bdaPos = got_aver_idx;
                         got_aver_idx++;
                         continue;
                     }
@@ -235,7 +236,7 @@ namespace AVva
             }
 
             // We found 1 BDA, than DorteRo does't wants this index
-            if (nOfCaptures == 1 && got_aver_idx > 0) got_aver_idx--;
+            if (nOfCaptures == 1 && got_aver_idx == filters.VideoInputDevices.Count) got_aver_idx = bdaPos;
 
             if (got_aver == false) return -1;
 
