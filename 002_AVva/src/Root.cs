@@ -115,8 +115,8 @@ namespace AVva
                           
                   // Saved picture values live under HKCU at the base path plus the card name and
                   // "Amp".
-                  regkey_path += "\\" + aver_name + "\\Amp";
-                  AVamp = Registry.CurrentUser.OpenSubKey(regkey_path, true);
+                  string amp_path = regkey_path + "\\" + aver_name + "\\Amp";
+                  AVamp = Registry.CurrentUser.OpenSubKey(amp_path, true);
                   
                   if (AVamp != null) {
                      Object str = AVamp.GetValue("Bri");
