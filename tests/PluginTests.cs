@@ -14,6 +14,13 @@ public class PluginTests : HostTest
     const string Page = "Page: resx://AVva/AVva.Resources/NEWUI_Default";
     readonly Root root = new Root();
 
+    /// <summary>Stops this test's polling timer, so that no later test sees its ticks.</summary>
+    public override void Dispose()
+    {
+        ((IDisposable)typeof(Root).GetField("ui_timer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(root))?.Dispose();
+        base.Dispose();
+    }
+
     void Launch()
     {
         root.Initialize(new Dictionary<string, object>(), new Dictionary<string, object>());
@@ -84,15 +91,39 @@ public class PluginTests : HostTest
         Environment.SetEnvironmentVariable("MCE_RECORDINGS", DateTime.UtcNow.AddMinutes(-5).ToString("o") + ",60");
 
         Launch();
-        CapProxy.SourceIndex = 4;
 
         Assert.Contains("Dialog [Warning] Media Center is currently recording, Plug-in will stop.", Output.ToString());
         Assert.Contains("Page session closed", Output.ToString());
         Assert.DoesNotContain(Page, Output.ToString());
         Assert.True(Host.ApplicationContext.Closed);
+        Assert.Equal(0, (long)Sticker.FindWindow(null, "AV-Amp"));
 
+        Card().VideoSource = Card().VideoSources[4];
         root.Uninitialize();
-        Assert.Equal(2, Card().VideoSources.CurrentSourceIdx);
+        Assert.Equal(4, Card().VideoSources.CurrentSourceIdx);
+    }
+
+    [Fact]
+    public void YesToARecordingStillToComeGoesOn()
+    {
+        Environment.SetEnvironmentVariable("MCE_RECORDINGS", DateTime.UtcNow.AddHours(2).ToString("o") + ",60");
+
+        Launch();
+
+        Assert.Contains("Dialog [Warning] Media Center is going to record TV at ", Output.ToString());
+        Assert.Contains(Page, Output.ToString());
+        Assert.False(Host.ApplicationContext.Closed);
+    }
+
+    [Fact]
+    public void AScheduleThatCannotBeReadHoldsNoRecording()
+    {
+        Environment.SetEnvironmentVariable("MCE_RECORDINGS", "soon");
+
+        Launch();
+
+        Assert.Contains(Page, Output.ToString());
+        Assert.False(Host.ApplicationContext.Closed);
     }
 
     [Fact]
@@ -121,18 +152,20 @@ public class PluginTests : HostTest
 
         Pump(1200);
 
-        Assert.Contains("Dialog [Warning] Media Center will start TV recording in 30 seconds", Output.ToString());
+        Assert.Single(System.Text.RegularExpressions.Regex.Matches(Output.ToString(), "will start TV recording in 30 seconds"));
         Assert.Contains("Page session closed", Output.ToString());
         Assert.True(Host.ApplicationContext.Closed);
     }
 
-    [Fact]
-    public void ACardFaultStopsLaunchAndCloseLeavesTheInputAsItWas()
+    [Theory]
+    [InlineData("Snapshot", "DorteRo Snapshot filter not found, Plug-in will stop.")]
+    [InlineData("signal", "TV Tuner has no signal.")]
+    public void ACardFaultStopsLaunchAndCloseLeavesTheInputAsItWas(string fault, string dialog)
     {
         Card().VideoSource = Card().VideoSources[2];
-        Environment.SetEnvironmentVariable("AVVC_FAULT", "Snapshot");
+        Environment.SetEnvironmentVariable("AVVC_FAULT", fault);
         Launch();
-        Assert.Contains("Dialog [Warning] DorteRo Snapshot filter not found, Plug-in will stop.", Output.ToString());
+        Assert.Contains("Dialog [Warning] " + dialog, Output.ToString());
         Assert.True(Host.ApplicationContext.Closed);
 
         Card().VideoSource = Card().VideoSources[4];

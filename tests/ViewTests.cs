@@ -35,6 +35,16 @@ public class ViewTests : HostTest
     }
 
     [Fact]
+    public void AFailedStartPassesItsCauseOnAndCanBeStartedAgain()
+    {
+        using (var view = new Sticker())
+        {
+            Assert.Throws<System.ArgumentOutOfRangeException>(() => view.AVvc_View(0, false, 1, 3));
+            Assert.Equal(0, view.AVvc_View(0, false, 0, 3));
+        }
+    }
+
+    [Fact]
     public void ViewSizeGivesLargeSmallMiniAndPauseComesBackAsItWas()
     {
         CapProxy.Initialize();

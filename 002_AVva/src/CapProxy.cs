@@ -184,9 +184,10 @@ namespace AVva
             }
             catch (Exception e)
             {
-                // A missing assembly is told apart from other failures only by the exception text.
-                // It returns -5; anything else returns -1.
-                if (e.Message.Contains("Could not load file or assembly"))
+                // A missing assembly is told apart from other failures by the exception type or
+                // text. It returns -5; anything else returns -1.
+                if (e is System.IO.FileNotFoundException || e is System.IO.FileLoadException ||
+                    e.Message.Contains("Could not load file or assembly"))
                 {
                     return -5;
                 }
@@ -310,6 +311,10 @@ namespace AVva
                 else if (e.Message.Contains("signal"))
                 {
                     throw new ArgumentException("Initialize() invoke AVvc_View(): Tuner signal is not present.");
+                }
+                else
+                {
+                    throw;
                 }
             }
 

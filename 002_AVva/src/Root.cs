@@ -53,7 +53,7 @@ namespace AVva
       static MediaExperience myExperience = null;
       static TVSchedule myTVSchedule = null;
       private EventSchedule myScheduler;
-      private ICollection<ScheduleEvent> myScheduleEvents;
+      private ICollection<ScheduleEvent> myScheduleEvents = new List<ScheduleEvent>();
       private Timer ui_timer;
 
       static int secs = 0;
@@ -93,12 +93,14 @@ namespace AVva
          }
          else
          {
-           // A negative index means Launch stopped on an error code before the timer was created,
-           // so the restore steps are skipped.
+           myTVSchedule.TVRecordStateChanged -= new EventHandler<TVRecordStateChangedEventArgs>(AVvcTVEventHandler);
+           // A negative index means Launch stopped before the timer was created, so the restore
+           // steps are skipped.
            if (vmc_cur_video_src_idx >= 0) {
                 
                ui_timer.Stop();
                ui_timer.Tick -= new EventHandler(UiTimerEventHandler);
+               SystemEvents.PowerModeChanged -= SystemEvents_PowerModeChanged;
                if (ui_timer is IDisposable) {
                   (ui_timer as IDisposable).Dispose();
                }
@@ -229,6 +231,8 @@ namespace AVva
          catch (Exception) {
             myMCEnv.Dialog("Media Center is now in schedule event, Plug-in will stop.", "Warning", DialogButtons.Ok, 10, true);
             host.ApplicationContext.CloseApplication();
+            vmc_cur_video_src_idx = -1;
+            return;
          }
 
          // Recordings are looked for in a window from one day before to one day after now, in
@@ -248,6 +252,8 @@ namespace AVva
             myMCEnv.Dialog("Media Center is currently recording, Plug-in will stop.", "Warning", DialogButtons.Ok, 10, true);
             s_session.BackPage();
             s_session.Close();
+            vmc_cur_video_src_idx = -1;
+            return;
          }
 
          try {
@@ -261,8 +267,10 @@ namespace AVva
             foreach (ScheduleEvent sev in myScheduleEvents) {
                ScheduleEvent schevent = myScheduler.GetScheduleEventWithId(sev.Id);                   
                mydesicion = myMCEnv.Dialog("Media Center is going to record TV at " + sev.StartTime.ToLocalTime().ToString() + ", it may stop Plug-in, Continue?", "Warning", DialogButtons.Yes | DialogButtons.No, 10 /* time out seconds */, true);
-               if (mydesicion != DialogResult.Cancel) {
+               if (mydesicion != DialogResult.Yes) {
                   s_session.Close();
+                  vmc_cur_video_src_idx = -1;
+                  return;
                }
             }
          }
@@ -287,6 +295,9 @@ namespace AVva
                myMCEnv.Dialog("TV Tuner has no signal. Check your Media Center TV signal setup please.\n" +
                   "If it was set to S-Video or Composite video, it's normal to see blank TV.",
                   "Warning", DialogButtons.Ok, 15, true);
+               host.ApplicationContext.CloseApplication();
+               vmc_cur_video_src_idx = -1;
+               return;
             }
             else if (e.Message.Contains("Snapshot")) {
                myMCEnv.Dialog("DorteRo Snapshot filter not found, Plug-in will stop.", "Warning", DialogButtons.Ok, 10, true);
@@ -394,6 +405,7 @@ namespace AVva
 
             if (myScheduleEvents.Count > 0 ) {
                myMCEnv.Dialog("Media Center is currently recording, Plug-in will stop.", "Warning", DialogButtons.Ok, 10, true);
+               ui_timer.Stop();
                s_session.BackPage();
                s_session.Close();
             }
@@ -413,6 +425,7 @@ namespace AVva
 
             if (myScheduleEvents.Count > 0) {
                myMCEnv.Dialog("Media Center will start TV recording in 30 seconds, Plug-in will stop.", "Warning", DialogButtons.Ok, 6, true);
+               ui_timer.Stop();
                s_session.BackPage();
                s_session.Close();
             }

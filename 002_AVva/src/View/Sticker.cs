@@ -223,7 +223,7 @@ namespace AVva.View
         /// <summary>
         /// Starts the view once. Returns 1 if the view is already started or being started, -2 if
         /// the filter list can't be built, and 0 on success. Throws ArgumentException for three
-        /// known capture failures.
+        /// known capture failures and passes any other on.
         /// </summary>
         public int AVvc_View(int src, bool iswide, int got_aver_idx, int tvcid)
         {
@@ -283,6 +283,7 @@ namespace AVva.View
                     filters = new AVvc.Dsx.Filters(); 
                 }
                 catch (Exception) { 
+                    avvc_view_initializing = false;
                     return -2;
                 }
             }
@@ -294,8 +295,9 @@ namespace AVva.View
                       vmcRenderWHandle, pvWHandle);
                 }
                 catch (Exception e) {
-                    // Only these three message texts are rethrown, as ArgumentException. Any other
-                    // failure leaves myCap as it was.
+                    avvc_view_initializing = false;
+                    // These three message texts are rethrown as ArgumentException. Any other
+                    // failure is rethrown as it is.
                     if (e.Message.Contains("Snapshot")) {
                         throw new System.ArgumentException("AVvc_View: DorteRo Snapshot filter not found.");
                     }
@@ -305,6 +307,7 @@ namespace AVva.View
                     if (e.Message.Contains("Set VideoStandard Error")) {
                         throw new System.ArgumentException("createGraph: Set VideoStandard Error.");
                     }
+                    throw;
                 }
             }
 
@@ -379,6 +382,7 @@ namespace AVva.View
         
         protected override void Dispose( bool disposing )
         {
+            if (disposing && rect_timer != null) rect_timer.Dispose();
             base.Dispose(disposing);
         }
 
