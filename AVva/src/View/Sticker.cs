@@ -42,10 +42,10 @@ namespace AVva.View
 
         bool form_ready = false;
 
-        nint myWHandle = System.IntPtr.Zero;
-        nint pvWHandle = System.IntPtr.Zero;
+        IntPtr myWHandle = System.IntPtr.Zero;
+        IntPtr pvWHandle = System.IntPtr.Zero;
 
-        nint vmcRenderWHandle = System.IntPtr.Zero;
+        IntPtr vmcRenderWHandle = System.IntPtr.Zero;
 
         const int SW_SHOWNORMAL = 1;
         const int SW_SHOWMINIMIZED = 2;
@@ -55,23 +55,19 @@ namespace AVva.View
         const int HWND_TOP = 0;
         const int HWND_TOPMOST = -1;
 
-        const int WM_PAINT = 15;
+        const int WM_PAINT = 0x000F;
 
-        /// <summary>
-        /// Win32 values in decimal: WM_SYSCOMMAND is 0x0112, SC_MAXIMIZE is 0xF030, SC_RESTORE is
-        /// 0xF120 and SC_CLOSE is 0xF060.
-        /// </summary>
-        const int WM_SYSCOMMAND = 274;
-        const int SC_MAXIMIZE = 61488;
-        const int SC_RESTORE = 61728;
-        const int SC_CLOSE = 61536;
+        const int WM_SYSCOMMAND = 0x0112;
+        const int SC_MAXIMIZE = 0xF030;
+        const int SC_RESTORE = 0xF120;
+        const int SC_CLOSE = 0xF060;
 
-        const int WM_USER = 1024;
+        const int WM_USER = 0x0400;
 
-        const int WM_KEYDOWN = 256;
-        const int WM_KEYUP = 257;
-        const int WM_SYSKEYDOWN = 260;
-        const int WM_SYSKEYUP = 261;
+        const int WM_KEYDOWN = 0x0100;
+        const int WM_KEYUP = 0x0101;
+        const int WM_SYSKEYDOWN = 0x0104;
+        const int WM_SYSKEYUP = 0x0105;
         
         /// <summary>
         /// Resize check period, in milliseconds.
@@ -116,16 +112,16 @@ namespace AVva.View
         }
 
         [DllImport("USER32.DLL")]
-        public static extern nint FindWindow(string lpClassName, string lpWindowName);
+        public static extern IntPtr FindWindow(string lpClassName, string lpWindowName);
 
         [DllImport("USER32.DLL")]
-        public static extern nint GetTopWindow(nint hWnd);
+        public static extern IntPtr GetTopWindow(IntPtr hWnd);
 
         [DllImport("USER32.DLL")]
-        public static extern bool GetClientRect(nint hWnd, out RECT lpRect);
+        public static extern bool GetClientRect(IntPtr hWnd, out RECT lpRect);
 
         [DllImport("USER32.DLL")]
-        public static extern bool GetWindowRect(nint hWnd, out RECT lpRect);
+        public static extern bool GetWindowRect(IntPtr hWnd, out RECT lpRect);
 
         /// <summary>
         /// Static, so every Sticker shares these values.
@@ -163,10 +159,10 @@ namespace AVva.View
         }
 
         [DllImport("USER32.DLL")]
-        public static extern bool MoveWindow(nint hWnd, int X, int Y, int nWidth, int nHeight, bool bRepaint);
+        public static extern bool MoveWindow(IntPtr hWnd, int X, int Y, int nWidth, int nHeight, bool bRepaint);
 
         [DllImport("USER32.DLL")]
-        public static extern bool SetWindowPos(nint hWnd, nint hWndInsertAfter, int X, int Y, int cx, int cy, uint uFlags);
+        public static extern bool SetWindowPos(IntPtr hWnd, IntPtr hWndInsertAfter, int X, int Y, int cx, int cy, uint uFlags);
 
 
         [Serializable]
@@ -206,19 +202,19 @@ namespace AVva.View
         }
         
         [DllImport("USER32.DLL")]
-        public static extern bool SetForegroundWindow(nint hWnd);
+        public static extern bool SetForegroundWindow(IntPtr hWnd);
 
         [DllImport("user32.dll")]
-        private static extern bool SetWindowPlacement(nint hWnd, [In] ref WINDOWPLACEMENT lpwndpl);
+        private static extern bool SetWindowPlacement(IntPtr hWnd, [In] ref WINDOWPLACEMENT lpwndpl);
 
         [DllImport("user32.dll")]
-        private static extern bool GetWindowPlacement(nint hWnd, out WINDOWPLACEMENT lpwndpl);
+        private static extern bool GetWindowPlacement(IntPtr hWnd, out WINDOWPLACEMENT lpwndpl);
 
         [DllImport("USER32.DLL")]
-        public static extern bool UpdateWindow(nint hWnd);
+        public static extern bool UpdateWindow(IntPtr hWnd);
 
         [DllImport("USER32.DLL")]
-        public static extern int SendMessage(nint hWnd, uint Msg, int wParam, int lParam);
+        public static extern int SendMessage(IntPtr hWnd, uint Msg, int wParam, int lParam);
 
         /// <summary>
         /// Starts the view once. Returns 1 if the view is already started or being started, -2 if
