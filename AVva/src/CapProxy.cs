@@ -110,7 +110,7 @@ namespace AVva
         // Lazy Mode
         private static View.Sticker StickerView = null;
 
-        // Aver window handle
+        // Media Center render window handle
         private static IntPtr myHwnd = IntPtr.Zero;
         #endregion
         #region Aver TV models

@@ -187,12 +187,6 @@ namespace AVva.View
         [StructLayout(LayoutKind.Sequential)]
             public struct WINDOWPLACEMENT
         {
-            /// <summary>
-            /// Encoded selection: 0–99 shows that input in large view, 100–199 in small view, 200
-            /// and up in mini view, and any negative value pauses. view_it keeps the input index
-            /// with the offset removed. For example, 203 gives mini view of input 3 and sets
-            /// view_it to 3. Only a paused value is stored as given.
-            /// </summary>
             public uint length;
             public uint flags;
             public uint showCmd;
@@ -425,6 +419,12 @@ namespace AVva.View
             get {return view_size_paused;}
         }
         
+        /// <summary>
+        /// Encoded selection: 0–99 shows that input in large view, 100–199 in small view, 200
+        /// and up in mini view, and any negative value pauses. view_it keeps the input index
+        /// with the offset removed. For example, 203 gives mini view of input 3 and sets
+        /// view_it to 3. Only a paused value is stored as given.
+        /// </summary>
         public int ViewIt {
             get { return view_it;  }
             
