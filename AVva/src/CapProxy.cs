@@ -242,16 +242,16 @@ namespace AVva
             if (got_aver == false) return -1;
 
             // got_cid_idx is the position of an exact name match in AVerVideoDeviceNames. It
-            // reaches 5 when nothing matches.
+            // reaches Cnt when nothing matches.
             foreach (String p in AVerVideoDeviceNames)
             {
                 if (p == tvvdname) break;
                 got_cid_idx++;
             }
-            if (got_cid_idx == 5)
+            if (got_cid_idx == (int)AVerTVCid.Cnt)
             {
-                // AVerTVcard does not use the AVvc, 4 is just a hack here
-                got_cid_idx = 4;
+                // AVerTVcard does not use the AVvc, AVerCard is just a hack here
+                got_cid_idx = (int)AVerTVCid.AVerCard;
                 tvcid = (AVerTVCid)got_cid_idx;
                 tvcidname = "";
             }
@@ -318,14 +318,14 @@ namespace AVva
                 }
             }
 
-            // By default, "Source=small" is ued if the current running isn't the first one.
+            // A copy started beside another running one uses mini view; the first one uses small.
             if (IsMultiInstance)
             {
-                StickerView.ViewSize = 0;
+                StickerView.ViewSize = (int)VideoSize.MINI;
             }
             else
             {
-                StickerView.ViewSize = 1;
+                StickerView.ViewSize = (int)VideoSize.SMALL;
             }
             #endregion
 
@@ -431,11 +431,11 @@ namespace AVva
                 // adds nothing. Source 3 at size 0 sends 203. Other sizes are ignored.
                 switch (sz)
                 {
-                    case 0:
+                    case (int)VideoSize.MINI:
                         StickerView.ViewIt = cur_video_src_idx + 200; break;
-                    case 1:
+                    case (int)VideoSize.SMALL:
                         StickerView.ViewIt = cur_video_src_idx + 100; break;
-                    case 2:
+                    case (int)VideoSize.LARGE:
                         StickerView.ViewIt = cur_video_src_idx; break;
                     default: break;
                 }
@@ -459,11 +459,11 @@ namespace AVva
                 {
                     switch (StickerView.ViewSizePaused)
                     {
-                        case 0:
+                        case (int)VideoSize.MINI:
                             StickerView.ViewIt = video_src_idx_paused + 200; break;
-                        case 1:
+                        case (int)VideoSize.SMALL:
                             StickerView.ViewIt = video_src_idx_paused + 100; break;
-                        case 2:
+                        case (int)VideoSize.LARGE:
                             StickerView.ViewIt = video_src_idx_paused; break;
                         default: break;
                     }

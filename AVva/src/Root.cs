@@ -433,10 +433,10 @@ namespace AVva
             if (CapProxy.ViewPause) {
                CapProxy.ViewPause = false;
                if (CapProxy.IsMultiInstance) {
-                  CapProxy.ViewSizeOnly = 0;
+                  CapProxy.ViewSizeOnly = (int)VideoSize.MINI;
                }
                else {
-                  CapProxy.ViewSizeOnly = 1;
+                  CapProxy.ViewSizeOnly = (int)VideoSize.SMALL;
                }
             }
          }
