@@ -151,7 +151,7 @@ namespace AVva
 
                 // Width/height of the client area. 1920x1080 gives 1.78, which is wide at or above
                 // 1.6; 1024x768 gives 1.33, which is not.
-                double ratio = (double)myCRect.right / (double)myCRect.bottom;
+                double ratio = (double)myCRect.right / myCRect.bottom;
 
                 vmc_wide = (ratio >= AR_16x10);
 
@@ -426,10 +426,9 @@ namespace AVva
         {
             set
             {
-                int sz = value;
                 // Encodes size and source into one value: size 0 adds 200, size 1 adds 100, size 2
                 // adds nothing. Source 3 at size 0 sends 203. Other sizes are ignored.
-                switch (sz)
+                switch (value)
                 {
                     case (int)VideoSize.MINI:
                         StickerView.ViewIt = cur_video_src_idx + 200; break;
@@ -450,12 +449,11 @@ namespace AVva
             get { return StickerView.ViewPaused; }
             set
             {
-                bool isOn = true;
                 if (value == StickerView.ViewPaused) return;
 
                 // Resuming: replays the source stored at pause with the view size that was active
                 // then, using the same +200/+100/+0 codes as ViewSize.
-                if (value != isOn)
+                if (!value)
                 {
                     switch (StickerView.ViewSizePaused)
                     {
@@ -470,11 +468,11 @@ namespace AVva
                     cur_video_src_idx = video_src_idx_paused;
                     return;
                 }
-                else if (value == isOn)
+                else
                 {
                     video_src_idx_paused = cur_video_src_idx;
                     // The paused state is sent as a negative code: view size 1 becomes -201.
-                    StickerView.ViewIt = (-(StickerView.ViewSize) - 200);
+                    StickerView.ViewIt = -StickerView.ViewSize - 200;
                     return;
                 }
             }
@@ -546,7 +544,7 @@ namespace AVva
                 }
 
                 // Blocks the calling thread for 700 ms with audio and video still muted.
-                Thread.Sleep(0x2bc); // 700ms
+                Thread.Sleep(700);
 
                 StickerView.myCap.MuteVideo = false;
                 StickerView.myCap.MuteAudio = false;
@@ -593,7 +591,7 @@ namespace AVva
         static public String CurValue
         {
             // Value 25 is shown as "   25'".
-            get { int v = procAmp.FingerVal; return ("   " + v.ToString()) + "'"; }
+            get { return "   " + procAmp.FingerVal + "'"; }
         }
 
         /// <summary>

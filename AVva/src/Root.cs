@@ -190,10 +190,9 @@ namespace AVva
       {
          s_session = new HistoryOrientedPageSession();
 
-         IntPtr hWnd = IntPtr.Zero;
          // A window titled "AV-IN" marks the sibling plug-in, which cannot share the capture card
          // with this one.
-         hWnd = FindWindow (null, "AV-IN");
+         IntPtr hWnd = FindWindow (null, "AV-IN");
          if (hWnd != IntPtr.Zero) {
             // Terminate myself
             re_enter = true;

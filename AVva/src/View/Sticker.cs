@@ -230,7 +230,7 @@ namespace AVva.View
     		
             mce_is_wide = iswide;
  
-            cur_tvcid = ((AVerTVCid)tvcid);
+            cur_tvcid = (AVerTVCid)tvcid;
 
     		if (!form_ready) {
                 InitializeComponent();
@@ -251,7 +251,7 @@ namespace AVva.View
             // 1280 x 800 gives 1.6.
             vmcRectBoundOrigRatio =
                 (double)(vmcRectBoundOrig.right - vmcRectBoundOrig.left) /
-                (double)(vmcRectBoundOrig.bottom - vmcRectBoundOrig.top);
+                (vmcRectBoundOrig.bottom - vmcRectBoundOrig.top);
 
             GetClientRect(vmcRenderWHandle, out vmcRectClient);
             // vmcClientSize starts at 0 x 0, so the first call sizes the panel to the client area
