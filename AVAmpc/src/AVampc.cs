@@ -123,18 +123,18 @@ namespace AVAmpc
             tvcid = (AVerTVCid)got_cid_idx;
             tvcidname = tvvdname;
             iCap = new MiniCap(filters.VideoInputDevices[got_aver_idx], null);
-            ProcAmps mycap = iCap.ProcAmp;
+            ProcAmps procAmp = iCap.ProcAmp;
             // Launch shows its warning only for exceptions whose message contains "ProcAmp", so
             // keep that word in this message.
-            if (mycap == null) 
+            if (procAmp == null) 
             {
               throw new ArgumentException("Exception when getting ProcAmp.");
             }
-            brightness = mycap.Brightness;
-            contrast = mycap.Contrast;
-            hue = mycap.Hue;
-            saturation = mycap.Saturation;
-            sharpness = mycap.Sharpness;
+            brightness = procAmp.Brightness;
+            contrast = procAmp.Contrast;
+            hue = procAmp.Hue;
+            saturation = procAmp.Saturation;
+            sharpness = procAmp.Sharpness;
             string amp_path = regkey_path + @"\" + tvvdname+ @"\Amp";
             AVamp = Registry.CurrentUser.OpenSubKey(amp_path, true);
             if (AVamp != null)
@@ -148,8 +148,8 @@ namespace AVAmpc
 					Int32.TryParse(iVal.ToString(), out iValue);
 					// The value is read back after setting so the registry stores what the device
 					// accepted.
-					mycap.Brightness = iValue;
-					brightness = mycap.Brightness;
+					procAmp.Brightness = iValue;
+					brightness = procAmp.Brightness;
 					AVamp.SetValue("Bri", brightness);
 				}catch{
 					AVamp.SetValue("Bri", brightness);
@@ -157,8 +157,8 @@ namespace AVAmpc
 				iVal = AVamp.GetValue("Con");
 				try{
 					Int32.TryParse(iVal.ToString(), out iValue);
-					mycap.Contrast = iValue;
-					contrast = mycap.Contrast;
+					procAmp.Contrast = iValue;
+					contrast = procAmp.Contrast;
 					AVamp.SetValue("Con", contrast);
 				}catch{
 					AVamp.SetValue("Con", contrast);
@@ -166,8 +166,8 @@ namespace AVAmpc
 				iVal = AVamp.GetValue("Hue");
 				try{
 					Int32.TryParse(iVal.ToString(), out iValue);
-					mycap.Hue = iValue;
-					hue = mycap.Hue;
+					procAmp.Hue = iValue;
+					hue = procAmp.Hue;
 					AVamp.SetValue("Hue", hue);
 				}catch{
 					AVamp.SetValue("Hue", hue);
@@ -175,8 +175,8 @@ namespace AVAmpc
 				iVal = AVamp.GetValue("Sat");
 				try{
 					Int32.TryParse(iVal.ToString(), out iValue);
-					mycap.Saturation = iValue;
-					saturation = mycap.Saturation;
+					procAmp.Saturation = iValue;
+					saturation = procAmp.Saturation;
 					AVamp.SetValue("Sat", saturation);
 				}catch{
 					AVamp.SetValue("Sat", saturation);
@@ -184,8 +184,8 @@ namespace AVAmpc
 				iVal = AVamp.GetValue("Sha");
 				try{
 					Int32.TryParse(iVal.ToString(), out iValue);
-					mycap.Sharpness = iValue;
-					sharpness = mycap.Sharpness;
+					procAmp.Sharpness = iValue;
+					sharpness = procAmp.Sharpness;
 					AVamp.SetValue("Sha", sharpness);
 				}catch{
 					AVamp.SetValue("Sha", sharpness);

@@ -614,7 +614,7 @@ namespace AVva
         static public bool DefaultAll { set { procAmp.ResetAll = true; } }
 
         #region Save/Abort/Back interface for CS
-        static private void RefreshRetoreMemory()
+        static private void RefreshRestoreMemory()
         {
             r_brightness = brightness;
             r_contrast = contrast;
@@ -644,7 +644,7 @@ namespace AVva
             sharpness = procAmp.Sharpness;
 
             // Makes the saved values the new restore point, so a later Back keeps them.
-            RefreshRetoreMemory();
+            RefreshRestoreMemory();
 
             // Write to registry
             AVamp.SetValue("Bri", brightness);

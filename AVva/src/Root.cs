@@ -262,11 +262,11 @@ namespace AVva
          }
 
          if (myScheduleEvents.Count > 0 ) {
-            DialogResult mydesicion;
+            DialogResult mydecision;
             foreach (ScheduleEvent sev in myScheduleEvents) {
                ScheduleEvent schevent = myScheduler.GetScheduleEventWithId(sev.Id);                   
-               mydesicion = myMCEnv.Dialog("Media Center is going to record TV at " + sev.StartTime.ToLocalTime().ToString() + ", it may stop Plug-in, Continue?", "Warning", DialogButtons.Yes | DialogButtons.No, 10 /* time out seconds */, true);
-               if (mydesicion != DialogResult.Yes) {
+               mydecision = myMCEnv.Dialog("Media Center is going to record TV at " + sev.StartTime.ToLocalTime().ToString() + ", it may stop Plug-in, Continue?", "Warning", DialogButtons.Yes | DialogButtons.No, 10 /* time out seconds */, true);
+               if (mydecision != DialogResult.Yes) {
                   s_session.Close();
                   vmc_cur_video_src_idx = -1;
                   return;
